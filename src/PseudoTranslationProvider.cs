@@ -295,8 +295,8 @@ namespace Microsoft.Multilingual.Translation.Providers
             List<SuggestionResult> suggestion = new List<SuggestionResult>();
 
             // Each pass draws new random characters, so the suggestions usually differ. Failed
-            // translations still count, because Translate never returns null, and they are
-            // reported as Succeeded.
+            // translations still count, because Translate never returns null, and they keep
+            // their Failed state.
             for (int index = 0; index < request.ProviderMaxResults; ++index)
             {
                 TranslationRequest translationRequest = new TranslationRequest
@@ -318,7 +318,7 @@ namespace Microsoft.Multilingual.Translation.Providers
                         Confidence = translationResult.Confidence,
                         Source = request.Source,
                         Target = translationResult.Target,
-                        TranslationState = new  TranslationState{ State= TransState.Succeeded }
+                        TranslationState = translationResult.TranslationState
                     };
 
                     suggestion.Add(suggestionResult);
@@ -387,9 +387,7 @@ namespace Microsoft.Multilingual.Translation.Providers
                 //select pseudo engine, if find engine by param("CultureInfo sourceCultrue") then use it, or use default engine . 
                 foreach (XElement pseudoSettingNode in pseudoSettingCollection)
                 {
-                    // The culture name match ignores case here, but GetExpansionPercent compares
-                    // names exactly, so a differently cased name selects an engine yet gets 0
-                    // percent.
+                    // The culture name match ignores case, here and in GetExpansionPercent.
                     if (pseudoSettingNode.Descendants(culture).Count(p => p.Attribute(name).Value.Equals(sourceCultrue.Name, StringComparison.OrdinalIgnoreCase)) > 0)
                     {
                         pseudoSetting = pseudoSettingNode;
@@ -400,9 +398,10 @@ namespace Microsoft.Multilingual.Translation.Providers
                 //if not find informatin relate with sourceCultrue , then use the default Engine.
                 if (pseudoSetting == null)
                 {
-                    // Falls back to the first Pseudo element whatever its IsDefault flag is.
+                    // Falls back to the Pseudo element marked IsDefault="true", else the first one.
                     // First() throws when there is none, and the catch wraps that error.
-                    pseudoSetting = pseudoSettingCollection.First();
+                    pseudoSetting = pseudoSettingCollection.FirstOrDefault(p => bool.TryParse((string)p.Attribute(defaultPseudoEngineFlag), out bool isDefault) && isDefault)
+                                    ?? pseudoSettingCollection.First();
                 }
             }
             catch (Exception ex)
@@ -752,7 +751,7 @@ namespace Microsoft.Multilingual.Translation.Providers
 
             foreach (SourceCultureOM sourceCultureNode in sourceLanguages)
             {
-                if (sourceCultureNode.SourceCultureName.Equals(sourceCultrue.Name))
+                if (sourceCultureNode.SourceCultureName.Equals(sourceCultrue.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     percent = sourceCultureNode.ExpansionPercent;
                     break;

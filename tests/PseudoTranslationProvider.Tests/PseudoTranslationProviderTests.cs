@@ -106,6 +106,17 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
         }
 
         [Fact]
+        public void CultureNamesMatchIgnoringCaseWhenSizingThePadding()
+        {
+            string settings = WriteSettings("<Pseudo><Cultures><Culture Name=\"EN-us\" Percent=\"100\" /></Cultures>"
+                                            + "<Delimiters><Prefix /><Postfix /></Delimiters></Pseudo>");
+            using (PseudoTranslationProvider provider = Start(settings, "en-US"))
+            {
+                Assert.Equal(10, PostfixCopies(Translate(provider, new string('x', 20)).Target));
+            }
+        }
+
+        [Fact]
         public void SuggestGivesTheAskedNumberOfResultsNamedByTheProvider()
         {
             using (PseudoTranslationProvider provider = Start(shippedSettings, "en-US"))
@@ -116,6 +127,19 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
                 Assert.All(suggestions, s => Assert.Equal(provider.DisplayName, s.ProviderName));
                 Assert.All(suggestions, s => Assert.Equal(TransState.Succeeded, s.TranslationState.State));
                 Assert.All(suggestions, s => Assert.EndsWith("_!!]{0}", s.Target));
+            }
+        }
+
+        [Fact]
+        public void SuggestionsKeepTheStateOfAFailedTranslation()
+        {
+            string settings = WriteSettings("<Pseudo><Replacements><Map From=\"z\" To=\"\" /></Replacements></Pseudo>");
+            using (PseudoTranslationProvider provider = Start(settings, "en-US"))
+            {
+                SuggestionResult[] suggestions = provider.Suggest(new SuggestionRequest { RequestId = "1", Source = "zoo", LockedElementMatches = placeholders.Matches("zoo"), ProviderMaxResults = 3 });
+
+                Assert.Equal(3, suggestions.Length);
+                Assert.All(suggestions, s => Assert.Equal(TransState.Failed, s.TranslationState.State));
             }
         }
 
@@ -137,6 +161,17 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
             using (PseudoTranslationProvider provider = new PseudoTranslationProvider(shippedSettings))
             {
                 Assert.Throws<NotSupportedException>(() => provider.Initialize(new CultureInfo("en-US"), new CultureInfo("fr-FR"), new ProjectInfo()));
+            }
+        }
+
+        [Fact]
+        public void InitializeTakesTheEngineMarkedDefaultWhenNoneListsTheSource()
+        {
+            string settings = WriteSettings("<Pseudo><Cultures><Culture Name=\"de-DE\" Percent=\"0\" /></Cultures><Replacements><Map From=\"a\" To=\"x\" /></Replacements></Pseudo>"
+                                            + "<Pseudo IsDefault=\"TRUE\"><Cultures><Culture Name=\"ja-JP\" Percent=\"0\" /></Cultures><Replacements><Map From=\"a\" To=\"y\" /></Replacements></Pseudo>");
+            using (PseudoTranslationProvider provider = Start(settings, "en-US"))
+            {
+                Assert.Equal("y", Translate(provider, "a").Target);
             }
         }
 
