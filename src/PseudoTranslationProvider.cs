@@ -295,8 +295,8 @@ namespace Microsoft.Multilingual.Translation.Providers
             List<SuggestionResult> suggestion = new List<SuggestionResult>();
 
             // Each pass draws new random characters, so the suggestions usually differ. Failed
-            // translations still count, because Translate never returns null, and they keep
-            // their Failed state.
+            // translations still count, because Translate never returns null, and each one
+            // keeps its translation's state.
             for (int index = 0; index < request.ProviderMaxResults; ++index)
             {
                 TranslationRequest translationRequest = new TranslationRequest
