@@ -34,6 +34,11 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
             return provider.Translate(new TranslationRequest { RequestId = requestId, Source = source, LockedElementMatches = placeholders.Matches(source) });
         }
 
+        static SuggestionResult[] Suggest(PseudoTranslationProvider provider, string source)
+        {
+            return provider.Suggest(new SuggestionRequest { RequestId = "1", Source = source, LockedElementMatches = placeholders.Matches(source), ProviderMaxResults = 3 });
+        }
+
         static string Tag(string requestId)
         {
             return "[" + TranslationUtilities.GetResourceTracker(ProjectName, requestId).Substring(0, 5) + "]";
@@ -121,7 +126,7 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
         {
             using (PseudoTranslationProvider provider = Start(shippedSettings, "en-US"))
             {
-                SuggestionResult[] suggestions = provider.Suggest(new SuggestionRequest { RequestId = "1", Source = "Open {0}", LockedElementMatches = placeholders.Matches("Open {0}"), ProviderMaxResults = 3 });
+                SuggestionResult[] suggestions = Suggest(provider, "Open {0}");
 
                 Assert.Equal(3, suggestions.Length);
                 Assert.All(suggestions, s => Assert.Equal(provider.DisplayName, s.ProviderName));
@@ -136,7 +141,7 @@ namespace Microsoft.Multilingual.Translation.Providers.Tests
             string settings = WriteSettings("<Pseudo><Replacements><Map From=\"z\" To=\"\" /></Replacements></Pseudo>");
             using (PseudoTranslationProvider provider = Start(settings, "en-US"))
             {
-                SuggestionResult[] suggestions = provider.Suggest(new SuggestionRequest { RequestId = "1", Source = "zoo", LockedElementMatches = placeholders.Matches("zoo"), ProviderMaxResults = 3 });
+                SuggestionResult[] suggestions = Suggest(provider, "zoo");
 
                 Assert.Equal(3, suggestions.Length);
                 Assert.All(suggestions, s => Assert.Equal(TransState.Failed, s.TranslationState.State));
