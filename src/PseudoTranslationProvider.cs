@@ -158,10 +158,8 @@ namespace Microsoft.Multilingual.Translation.Providers
 
             this.projectInfo = initializationData;
 
-            XElement defaultPseudoEngine = null;
-            
             //load config infomation.
-            defaultPseudoEngine = LoadPseudoConfig(source, pseudoConfig);
+            XElement defaultPseudoEngine = LoadPseudoConfig(source, pseudoConfig);
 
             // If the file has no Pseudo element, First() throws inside LoadPseudoConfig, so a null
             // here cannot come from the shown loader.
@@ -567,15 +565,10 @@ namespace Microsoft.Multilingual.Translation.Providers
             if (replacementString == null)
                 throw new ArgumentNullException("replacementString");
 
-            int index = 0;
-            string character = string.Empty;
-
             // An empty To string makes Substring throw. Translate rethrows that as
             // ArgumentOutOfRangeException.
-            index = GetRandomNumber(replacementString.Length);
-            character = replacementString.Substring(index, 1);
-
-            return character;
+            int index = GetRandomNumber(replacementString.Length);
+            return replacementString.Substring(index, 1);
         }
 
         private string IdentifyAndExpand(StringBuilder targetString, string resourceid)
@@ -605,9 +598,7 @@ namespace Microsoft.Multilingual.Translation.Providers
                         return targetString.ToString();
                     }
 
-                    int rsCount = 0;
-
-                    rsCount = reservedCollection.Count - 1;
+                    int rsCount = reservedCollection.Count - 1;
 
                     //make the tail string.
                     for (; rsCount >= 0; rsCount--)
