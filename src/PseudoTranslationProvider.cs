@@ -357,12 +357,12 @@ namespace Microsoft.Multilingual.Translation.Providers
 
         public string DisplayName
         {
-            get { return Microsoft.Multilingual.Translation.Providers.Resources.PseudoRes.ProviderDisplayName; }
+            get { return PseudoRes.ProviderDisplayName; }
         }
 
         public string Description
         {
-            get { return Microsoft.Multilingual.Translation.Providers.Resources.PseudoRes.ProviderDescription; }
+            get { return PseudoRes.ProviderDescription; }
         }
 
         private XElement LoadPseudoConfig(CultureInfo sourceCultrue, string configFile)
