@@ -31,7 +31,7 @@ namespace Microsoft.Multilingual.Translation.Providers.Example
 
                 Console.WriteLine("{0}: {1}", provider.DisplayName, provider.Description);
                 Console.WriteLine("Logos: {0} and {1} bytes", provider.GetProviderLogo(ProviderLogoStyle.StandardCompact).Length, provider.GetProviderLogo(ProviderLogoStyle.PublishingCompact).Length);
-                Console.WriteLine("Targets: {0}", string.Join(", ", (object[])provider.GetTargets(source)));
+                Console.WriteLine("Targets: {0}", string.Join(", ", provider.GetTargets(source)));
                 Console.WriteLine("Supported {0} to {1}: {2}", source, target, provider.IsSupported(source, target));
 
                 provider.Initialize(source, target, new ProjectInfo { ProjectName = "Example" });
