@@ -159,23 +159,23 @@ namespace Microsoft.Multilingual.Translation.Providers
             this.projectInfo = initializationData;
 
             //load config infomation.
-            XElement defaultPseudoEngine = LoadPseudoConfig(source, pseudoConfig);
+            XElement pseudoSetting = LoadPseudoConfig(source, pseudoConfig);
 
             // If the file has no Pseudo element, First() throws inside LoadPseudoConfig, so a null
             // here cannot come from the shown loader.
-            if(defaultPseudoEngine != null)
+            if(pseudoSetting != null)
             {
                 //initialize pseudoEngine
-                InitializePseudoEngine(defaultPseudoEngine);
+                InitializePseudoEngine(pseudoSetting);
 
                 //initialize SourceCultureOM
-                InitializeSourceCulture(defaultPseudoEngine);
+                InitializeSourceCulture(pseudoSetting);
 
                 //initialize Delimiter
-                InitializeDelimiter(defaultPseudoEngine);
+                InitializeDelimiter(pseudoSetting);
 
                 //initialize resource tracker settings
-                InitializeResourceTrackerSettings(defaultPseudoEngine);
+                InitializeResourceTrackerSettings(pseudoSetting);
 
                 // Runs after InitializeSourceCulture because it reads sourceLanguages, which that
                 // step fills.
@@ -687,7 +687,7 @@ namespace Microsoft.Multilingual.Translation.Providers
             StringBuilder prefixExpansion = new StringBuilder();
             StringBuilder postfixExpansion = new StringBuilder();
 
-            Regex captureTail = new Regex(delimiterRegex);
+            Regex captureWholeText = new Regex(delimiterRegex);
 
             // The length passed is measured after the locked edges are removed, so padding is
             // sized on the translatable middle only.
@@ -696,7 +696,7 @@ namespace Microsoft.Multilingual.Translation.Providers
             string replacementString = prefixOM.PrefixCharacter + prefixExpansion.ToString() + prefixOM.PrefixSeparator
                                        + captureGroup + postfixOM.PostfixSeparator + postfixExpansion.ToString() + postfixOM.PostfixCharacter;
 
-            return captureTail.Replace(targetString.ToString(), replacementString, 1);
+            return captureWholeText.Replace(targetString.ToString(), replacementString, 1);
         }
 
         /// <summary>
